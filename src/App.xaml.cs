@@ -1,0 +1,58 @@
+using System.Windows;
+using System.Windows.Threading;
+using ModUpdater2.Services;
+using ModUpdater2.Views;
+
+namespace ModUpdater2;
+
+public partial class App : System.Windows.Application
+{
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+        DispatcherUnhandledException += (_, args) =>
+        {
+            System.Windows.MessageBox.Show("发生错误：" + args.Exception.Message, "模组更新器",
+                MessageBoxButton.OK, MessageBoxImage.Warning);
+            args.Handled = true;
+        };
+
+        var session = SessionStore.LoadSession();
+        if (!string.IsNullOrWhiteSpace(session.AccessToken))
+        {
+            var api = new ApiClientService(session);
+            try
+            {
+                var profile = api.GetProfileAsync().GetAwaiter().GetResult();
+                if (profile != null)
+                {
+                    ShowShell(api, session.Username);
+                    return;
+                }
+            }
+            catch { }
+            SessionStore.DeleteSession();
+        }
+        ShowLogin();
+    }
+
+    private void ShowLogin()
+    {
+        var login = new LoginWindow();
+        if (login.ShowDialog() == true)
+        {
+            ShowShell(login.ApiResult!, login.Username!);
+        }
+        else
+        {
+            Shutdown();
+        }
+    }
+
+    private void ShowShell(ApiClientService api, string username)
+    {
+        var shell = new ShellWindow(api, username);
+        System.Windows.Application.Current.MainWindow = shell;
+        shell.Show();
+    }
+}
