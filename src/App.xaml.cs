@@ -18,7 +18,9 @@ public partial class App : System.Windows.Application
         };
 
         var session = SessionStore.LoadSession();
-        if (!string.IsNullOrWhiteSpace(session.AccessToken))
+        // 「自动登录」关闭时不用保存的 token，登录窗口仍会填好记住的账号；缺省为开启
+        var autoLogin = !SessionStore.LoadSettings().TryGetValue("auto_login", out var al) || Pages.SettingsPage.UnwrapBool(al);
+        if (autoLogin && !string.IsNullOrWhiteSpace(session.AccessToken))
         {
             var api = new ApiClientService(session);
             try
@@ -54,5 +56,8 @@ public partial class App : System.Windows.Application
         var shell = new ShellWindow(api, username);
         System.Windows.Application.Current.MainWindow = shell;
         shell.Show();
+        // Until the shell is up, closing the login dialog must not end the app; from here on
+        // closing the last window does.
+        ShutdownMode = ShutdownMode.OnLastWindowClose;
     }
 }

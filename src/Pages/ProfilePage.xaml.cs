@@ -536,7 +536,7 @@ public partial class ProfilePage : UserControl
         // SkipLoginCheck_Changed, which would otherwise rewrite or clear the stored skip-login
         // record while the page is only showing it.
         _suppressSkipToggle = true;
-        var (saved, _) = SessionStore.LoadSkipLogin();
+        var (saved, _, _) = SessionStore.LoadSkipLogin();
         var on = !string.IsNullOrWhiteSpace(saved);
         SkipLoginCheck.IsChecked = on;
         SkipStatusText.Text = on

@@ -41,7 +41,7 @@ public partial class SettingsPage : UserControl
     /// <summary>
     /// Only a boxed bool or a JSON boolean is read; any other stored value falls back to true.
     /// </summary>
-    private static bool UnwrapBool(object? boxed)
+    internal static bool UnwrapBool(object? boxed)
     {
         if (boxed is JsonElement je) return je.ValueKind == JsonValueKind.True;
         if (boxed is bool v) return v;
