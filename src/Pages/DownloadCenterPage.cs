@@ -93,11 +93,13 @@ public partial class DownloadCenterPage : System.Windows.Controls.UserControl
             BuildMethodCards();
 
             // 整合包版本确认提示：本地记的 last_seen ≠ 服务器当前版本（且 last_seen 非空表示用户安装过）→ 提示重下
-            var last = SessionStore.LoadSettings().TryGetValue("last_seen_pack_version", out var ls) ? ls?.ToString() : null;
-            // The banner appears only when a previous acknowledgement exists and differs from the
-            // current version. A player who has never pressed the acknowledge button never sees
-            // it.
-            if (!string.IsNullOrWhiteSpace(_pack.PackVersion) && !string.IsNullOrEmpty(last) && last != _pack.PackVersion)
+            var settings = SessionStore.LoadSettings();
+            var last = settings.TryGetValue("last_seen_pack_version", out var ls) ? ls?.ToString() : null;
+            var notify = !settings.TryGetValue("update_notify", out var un) || SettingsPage.UnwrapBool(un);
+            // The banner appears only while 有更新时通知我 is on, and only when a previous
+            // acknowledgement (a completed direct pack download or the acknowledge button) exists
+            // and differs from the current version.
+            if (notify && !string.IsNullOrWhiteSpace(_pack.PackVersion) && !string.IsNullOrEmpty(last) && last != _pack.PackVersion)
             {
                 BannerText.Text = $"⚠️ 整合包已更新至 {_pack.PackVersion}" + (string.IsNullOrEmpty(_pack.PackChangelog) ? "" : $"：{_pack.PackChangelog}") + $"（你上次确认为 {last}）。请通过网盘重新下载整合包；增量模组可正常同步。";
                 PackBanner.Visibility = Visibility.Visible;
@@ -420,6 +422,7 @@ public partial class DownloadCenterPage : System.Windows.Controls.UserControl
             File.Move(tmpPath, savePath, overwrite: true);
             PackDirectProgress.Value = 100;
             PackDirectDownloadText.Text = $"下载完成：{savePath}";
+            AckPackVersion(this, new RoutedEventArgs());   // 直链装的就是当前版本
             MessageBox.Show($"{fileName} 下载完成！\n\n① 打开 PCL2 / HMCL → 版本设置 → 导入整合包，选择这个 zip 安装\n② 装好后回到「📦 增量模组」页一键同步：补全新模组与 tacz 枪包", "下载完成", MessageBoxButton.OK, MessageBoxImage.Information);
         }
         catch (OperationCanceledException)
@@ -835,8 +838,9 @@ public partial class DownloadCenterPage : System.Windows.Controls.UserControl
                 catch (Exception ex) { SyncStatus.Text = $"⚠️ {f.Name}：{ex.Message}"; }
             }
             // Tracking is saved even after a cancel, so files finished before the cancel stay
-            // tracked. The in-memory _owned is not refreshed from this copy.
+            // tracked, and _owned takes this copy so StatusOf, ClaimOwned and cleanup see it.
             SessionStore.SaveOwned(owned);
+            _owned = owned;
             // The completion text reports the selected count, including any files that failed.
             if (!_cts.IsCancellationRequested) SyncStatus.Text = $"同步完成（{selected.Count} 个）。旧文件已备份至 mods_backup。";
             RebuildModList();
@@ -871,6 +875,7 @@ public partial class DownloadCenterPage : System.Windows.Controls.UserControl
             // For single-file downloads, tracking is saved right away, before the local hash is
             // updated.
             SessionStore.SaveOwned(owned);
+            _owned = owned;
             _localSha[f.Name] = string.IsNullOrEmpty(actual) ? f.Sha256 : actual;
             if (!_cts.IsCancellationRequested) SyncStatus.Text = $"{f.Name} 下载完成。旧文件已备份至 mods_backup。";
         }
