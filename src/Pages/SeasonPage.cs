@@ -32,9 +32,7 @@ public class SeasonPage : UserControl
         var sub = new TextBlock { Text = "服务器的每个时代都是一段旅程，这里记录你参与过的所有周目", FontSize = 12, Foreground = (System.Windows.Media.Brush)Application.Current.TryFindResource("MutedBrush"), Margin = new Thickness(0, 0, 0, 12) };
         c.Children.Add(sub); Grid.SetRow(sub, 1);
 
-        // Added without Grid.SetRow, so the status text sits in row 0 and overlaps the title; row
-        // 2 stays empty at Auto height.
-        c.Children.Add(_status);
+        c.Children.Add(_status); Grid.SetRow(_status, 2);
         var card = new Border { Style = (Style)Application.Current.TryFindResource("CardBorder"), Padding = new Thickness(14) };
         card.Child = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = _list };
         Grid.SetRow(card, 3);

@@ -348,13 +348,14 @@ public class ShopPage : UserControl
     }
 
     /// <summary>
-    /// The presets are rebuilt from scratch on every catalog load. `_presetPriceMap` is never
-    /// cleared, so a preset that disappears from the catalog keeps its old price here.
+    /// The presets are rebuilt from scratch on every catalog load, `_presetPriceMap` included, so
+    /// a preset that disappears from the catalog no longer counts as one.
     /// </summary>
     private void RenderPresets(JsonElement presets)
     {
         _presetPanel.Children.Clear();
         _titleBuyButtons.Clear();
+        _presetPriceMap.Clear();
         var muted = (System.Windows.Media.Brush)Application.Current.TryFindResource("MutedBrush");
         if (presets.ValueKind != JsonValueKind.Array || presets.GetArrayLength() == 0)
         {

@@ -155,11 +155,10 @@ public class VotePage : UserControl
                     HorizontalAlignment = HorizontalAlignment.Stretch,
                     HorizontalContentAlignment = HorizontalAlignment.Left,
                 };
-                if (!hasVoted)
                 {
-                    // The handler is attached after IsChecked is set in the initializer, so
-                    // pre-checking the player's pick never sends a vote. Only a later user
-                    // selection fires it.
+                    // Attached for every option so a voted poll can be changed. The handler is
+                    // attached after IsChecked is set in the initializer, so pre-checking the
+                    // player's pick never sends a vote. Only a later user selection fires it.
                     rb.Checked += async (_, _) =>
                     {
                         try
