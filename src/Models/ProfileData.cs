@@ -8,7 +8,7 @@ namespace ModUpdater2.Models;
 public class ProfileData
 {
     public string Username { get; set; } = "";
-    public string Nickname { get; set; } = "";
+    public string? Nickname { get; set; }
     public string Email { get; set; } = "";
     public string Role { get; set; } = "";
     public string Title { get; set; } = "";

@@ -118,14 +118,13 @@ public class ApiClientService
 
     // =================== 账号 ===================
 
-    /// <summary>POST /login；成功后保存会话，下次启动由 App 读取。</summary>
+    /// <summary>POST /login；成功后本客户端改用返回的 token，并返回会话（是否保存由登录窗口决定）。</summary>
     public async Task<SessionStore.SessionData> LoginAsync(string account, string password)
     {
         var data = await SendForDataAsync(HttpMethod.Post, "/login", new { account, password }).ConfigureAwait(false);
         var session = new SessionStore.SessionData(Str(data, "access_token"), Str(data, "refresh_token"), Str(data, "username"));
         AccessToken = session.AccessToken;
         RefreshToken = session.RefreshToken;
-        SessionStore.SaveSession(session.AccessToken, session.RefreshToken, session.Username);
         return session;
     }
 

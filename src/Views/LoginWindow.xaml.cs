@@ -79,13 +79,16 @@ public partial class LoginWindow : Window
     }
 
     /// <summary>
-    /// 登录完成后的统一收尾：<br/>-若勾选"跳过登录"，保存一份跳过登录的会话；<br/>-进主窗口：模态显示时置 DialogResult=true 交回调用方；否则
+    /// 登录完成后的统一收尾：<br/>-勾选"记住账号"时保存会话，否则删除；<br/>-若勾选"跳过登录"，保存一份跳过登录的会话；<br/>-进主窗口：模态显示时置 DialogResult=true 交回调用方；否则
     /// Show 主窗口再关登录窗口。
     /// </summary>
     private void CompleteLogin(ApiClientService api, string username)
     {
         ApiResult = api;
         Username = username;
+
+        if (RememberBox.IsChecked == true) SessionStore.SaveSession(api.AccessToken ?? "", api.RefreshToken ?? "", username);
+        else SessionStore.DeleteSession();
 
         if (SkipLoginBox.IsChecked == true)
         {

@@ -10,7 +10,7 @@ public class ApiClientServiceTests
     private static ApiClientService Client(string token = "") => new(new SessionStore.SessionData(token, "", ""));
 
     [Fact]
-    public async Task LoginPostsCredentialsAndSavesTheReturnedSession()
+    public async Task LoginPostsCredentialsAndReturnsTheSession()
     {
         using var server = new TestServer();
         server.Routes["/login"] = (200, """{"code":200,"message":"ok","data":{"access_token":"tok","refresh_token":"ref","username":"alex"}}""");
@@ -24,7 +24,6 @@ public class ApiClientServiceTests
         Assert.Equal("alex@example.org", body.RootElement.GetProperty("account").GetString());
         Assert.Equal("pw", body.RootElement.GetProperty("password").GetString());
         Assert.Equal(new SessionStore.SessionData("tok", "ref", "alex"), session);
-        Assert.Equal(session, SessionStore.LoadSession());
         Assert.Equal("tok", api.AccessToken);
     }
 
@@ -85,6 +84,6 @@ public class ApiClientServiceTests
         var removed = Assert.Single(manifest.Removed);
         Assert.Equal(("old.jar", 1700000000L), (removed.Name, removed.RemovedSince));
         Assert.NotNull(profile);
-        Assert.Equal(("alex", 500, true, 120), (profile.Username, profile.NextLevelExp, profile.QqBound, profile.Exp));
+        Assert.Equal(("alex", (string?)null, 500, true, 120), (profile.Username, profile.Nickname, profile.NextLevelExp, profile.QqBound, profile.Exp));
     }
 }
