@@ -32,6 +32,14 @@ public partial class App : System.Windows.Application
                     return;
                 }
             }
+            catch (Exception ex) when (ex is not ApiError { Code: < 500 })
+            {
+                // 网络或服务器暂时故障：保存的会话不删，照常进入主窗口
+                System.Windows.MessageBox.Show("暂时无法验证登录状态：" + ex.Message, "模组更新器",
+                    MessageBoxButton.OK, MessageBoxImage.Warning);
+                ShowShell(api, session.Username);
+                return;
+            }
             catch { }
             SessionStore.DeleteSession();
         }

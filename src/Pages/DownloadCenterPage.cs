@@ -812,6 +812,7 @@ public partial class DownloadCenterPage : System.Windows.Controls.UserControl
         {
             var owned = SessionStore.LoadOwned();
             var i = 0;
+            var failed = new List<string>();
             foreach (var (cb, f) in selected)
             {
                 // Cancellation is checked between files. The token passed to DownloadOneAsync also
@@ -835,14 +836,14 @@ public partial class DownloadCenterPage : System.Windows.Controls.UserControl
                     _localSha[f.Name] = string.IsNullOrEmpty(actual) ? f.Sha256 : actual;
                 }
                 catch (OperationCanceledException) { break; }
-                catch (Exception ex) { SyncStatus.Text = $"⚠️ {f.Name}：{ex.Message}"; }
+                catch (Exception ex) { SyncStatus.Text = $"⚠️ {f.Name}：{ex.Message}"; failed.Add($"{f.Name}：{ex.Message}"); }
             }
             // Tracking is saved even after a cancel, so files finished before the cancel stay
             // tracked, and _owned takes this copy so StatusOf, ClaimOwned and cleanup see it.
             SessionStore.SaveOwned(owned);
             _owned = owned;
-            // The completion text reports the selected count, including any files that failed.
-            if (!_cts.IsCancellationRequested) SyncStatus.Text = $"同步完成（{selected.Count} 个）。旧文件已备份至 mods_backup。";
+            // The completion text counts only the files that finished and lists any that failed.
+            if (!_cts.IsCancellationRequested) SyncStatus.Text = $"同步完成（{selected.Count - failed.Count} 个）。旧文件已备份至 mods_backup。" + (failed.Count > 0 ? $"\n⚠️ {failed.Count} 个失败：" + string.Join("；", failed) : "");
             RebuildModList();
         }
         finally
@@ -860,6 +861,7 @@ public partial class DownloadCenterPage : System.Windows.Controls.UserControl
 
         _syncBusy = true;
         _cts = new CancellationTokenSource();
+        CancelButton.Visibility = Visibility.Visible;
         Progress.Visibility = Visibility.Visible;
         SyncStatus.Text = $"下载：{f.Name}";
 
@@ -885,6 +887,7 @@ public partial class DownloadCenterPage : System.Windows.Controls.UserControl
         {
             _syncBusy = false;
             Progress.Visibility = Visibility.Collapsed;
+            CancelButton.Visibility = Visibility.Collapsed;
             // The list is rebuilt even after a failure or cancel, so status tags match the disk.
             RebuildModList();   // 刷新「已同步/更新」状态
         }
@@ -898,6 +901,8 @@ public partial class DownloadCenterPage : System.Windows.Controls.UserControl
         if (_cleanupBusy) return;
         if (string.IsNullOrEmpty(_modsDir)) { MessageBox.Show("请先选择本地 mods 目录"); return; }
 
+        // Without a loaded manifest every tracked mod would look retired, so cleanup waits for one.
+        if (_manifest.Files.Count == 0 && _manifest.Removed.Count == 0) { SyncStatus.Text = "⚠️ 清单未加载，无法判断哪些模组已下架，请先刷新清单"; return; }
         var currentNames = SyncableFiles.Select(f => f.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
         // Cleanup candidates are tracked names that no longer appear among the syncable manifest
         // files. Files that were never tracked, such as pack-bundled or player-installed mods,

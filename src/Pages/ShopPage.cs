@@ -472,7 +472,11 @@ public class ShopPage : UserControl
         if (!ValidateTitle(title, out var reason)) { MessageBox.Show(reason, "无法购买"); return; }
         var visible = McText.VisibleLength(title);
         var cost = visible * _titlePricePerChar;
-        if (MessageBox.Show($"自定义称号「{title}」需要 {cost} 喵喵币（{visible} 个可见字符 × {_titlePricePerChar}/字），确定购买？", "确认购买", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
+        // A preset name typed here is charged its listed price, as the preview shows.
+        var question = _presetPriceMap.TryGetValue(title, out var presetPrice)
+            ? $"花费 {presetPrice} 喵喵币购买称号「{McText.Strip(title)}」？"
+            : $"自定义称号「{title}」需要 {cost} 喵喵币（{visible} 个可见字符 × {_titlePricePerChar}/字），确定购买？";
+        if (MessageBox.Show(question, "确认购买", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
         await BuyTitleAsync(title);
     }
 

@@ -258,11 +258,12 @@ namespace ModUpdater2.Pages
 
         private async void OnCopyModelId(object sender, RoutedEventArgs e)
         {
-            // The clipboard can throw while another process holds it open; the error is swallowed,
-            // but the "copied" feedback is still shown.
+            // The clipboard can throw while another process holds it open; the error then goes to
+            // the status text and no "copied" feedback is shown.
             if (_lastModelId.Length > 0)
             {
-                try { System.Windows.Clipboard.SetText(_lastModelId); } catch { }
+                try { System.Windows.Clipboard.SetText(_lastModelId); }
+                catch (Exception ex) { StatusText.Text = "❌ 复制失败：" + ex.Message; return; }
                 if (sender is Button btn)
                 {
                     var old = btn.Content; btn.Content = "已复制 ✓"; btn.IsEnabled = false;

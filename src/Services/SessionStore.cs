@@ -118,9 +118,7 @@ public static class SessionStore
     }
 
     // --- skip_login.dat ------------------------------------------------------
-    private static readonly string SkipPath = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-        "ModUpdater", "skip_login.dat");
+    private static readonly string SkipPath = Path.Combine(BaseDir, "skip_login.dat");
 
     /// <summary>
     /// Missing keys come back as empty strings, so a partial file still returns a tuple.
@@ -141,13 +139,13 @@ public static class SessionStore
     }
 
     /// <summary>
-    /// Failures are swallowed; the shared file is best effort and never blocks sign-in.
+    /// Failures are swallowed; the file is best effort and never blocks sign-in.
     /// </summary>
     public static void SaveSkipLogin(string username, string token, string refresh)
     {
         try {
-            // The machine-wide folder may not exist yet; GetDirectoryName cannot return null for
-            // this combined path.
+            // The profile folder may not exist yet; GetDirectoryName cannot return null for this
+            // combined path.
             Directory.CreateDirectory(Path.GetDirectoryName(SkipPath)!);
             File.WriteAllText(SkipPath, JsonSerializer.Serialize(new Dictionary<string, string> {
                 ["username"] = username, ["token"] = token, ["refresh_token"] = refresh,

@@ -23,6 +23,11 @@ public class SessionStoreTests
         Assert.Equal(JsonValueKind.False, ((JsonElement)settings["auto_login"]).ValueKind);
         var owned = Assert.Single(SessionStore.LoadOwned());
         Assert.Equal(("a.jar", "abc", 42L, "new_mod"), (owned.Key, owned.Value.baseline_sha256, owned.Value.installed_at, owned.Value.group));
+
+        // The skip-login tokens stay in the per-user profile, beside session.json.
+        SessionStore.SaveSkipLogin("steve", "acc", "ref");
+        Assert.True(File.Exists(Path.Combine(TestProfile.AppDir, "skip_login.dat")));
+        Assert.Equal(("steve", "acc", "ref"), SessionStore.LoadSkipLogin());
     }
 
     [Fact]
