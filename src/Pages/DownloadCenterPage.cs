@@ -140,12 +140,9 @@ public partial class DownloadCenterPage : System.Windows.Controls.UserControl
                     HorizontalAlignment = HorizontalAlignment.Left,
                     Margin = new Thickness(10, 0, 0, 0),
                 };
-                // The code is copied into a per-iteration local so each button's handler copies
-                // its own card's code.
-                var capturedCode = code;
                 copyBtn.Click += (_, _) =>
                 {
-                    try { Clipboard.SetText(capturedCode); copyBtn.Content = "✅ 已复制"; }
+                    try { Clipboard.SetText(code); copyBtn.Content = "✅ 已复制"; }
                     catch (Exception ex) { MessageBox.Show($"复制提取码失败：{ex.Message}"); }
                 };
                 btnRow.Children.Add(copyBtn);
@@ -301,8 +298,7 @@ public partial class DownloadCenterPage : System.Windows.Controls.UserControl
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(12, 0, 0, 0),
         };
-        var file = f;
-        btn.Click += (_, _) => DownloadPackAsync(file);
+        btn.Click += (_, _) => DownloadPackAsync(f);
         Grid.SetColumn(btn, 1);
         grid.Children.Add(btn);
 
@@ -397,19 +393,17 @@ public partial class DownloadCenterPage : System.Windows.Controls.UserControl
                     if (sw.Elapsed - lastUi >= TimeSpan.FromMilliseconds(100))
                     {
                         lastUi = sw.Elapsed;
-                        // Values are copied into locals because the dispatcher callback runs
+                        // done is copied into a local because the dispatcher callback runs
                         // later, while done keeps growing.
                         var bytes = done;
-                        var size = total;
-                        var name = fileName;
                         _ = Dispatcher.InvokeAsync(() =>
                         {
                             // For example, 52,428,800 of 104,857,600 bytes gives 50 on the bar and
                             // "50% · 50.0 MB/100.0 MB".
-                            PackDirectProgress.Value = size > 0 ? (double)bytes * 100 / size : 0;
-                            PackDirectDownloadText.Text = size > 0
-                                ? $"{name} {(double)bytes * 100 / size:F0}% · {FormatSize(bytes)}/{FormatSize(size)} · {SpeedText(bytes, sw.Elapsed)}"
-                                : $"{name} 已下载 {FormatSize(bytes)} · {SpeedText(bytes, sw.Elapsed)}";
+                            PackDirectProgress.Value = total > 0 ? (double)bytes * 100 / total : 0;
+                            PackDirectDownloadText.Text = total > 0
+                                ? $"{fileName} {(double)bytes * 100 / total:F0}% · {FormatSize(bytes)}/{FormatSize(total)} · {SpeedText(bytes, sw.Elapsed)}"
+                                : $"{fileName} 已下载 {FormatSize(bytes)} · {SpeedText(bytes, sw.Elapsed)}";
                         });
                     }
 
@@ -747,8 +741,7 @@ public partial class DownloadCenterPage : System.Windows.Controls.UserControl
                 grid.Children.Add(tagText);
 
                 var dlBtn = new Button { Content = "⬇️", Style = (Style)FindResource("PrimaryButton"), VerticalAlignment = VerticalAlignment.Center, Padding = new Thickness(8, 3, 8, 3), ToolTip = "单独下载此文件" };
-                var file = f;
-                dlBtn.Click += (_, _) => DownloadOneFileAsync(file);
+                dlBtn.Click += (_, _) => DownloadOneFileAsync(f);
                 Grid.SetColumn(dlBtn, 3);
                 grid.Children.Add(dlBtn);
 

@@ -114,14 +114,11 @@ public partial class HomePage : UserControl
                     Foreground = (Brush)FindResource("PrimaryBrush")
                 }
             };
-            // The handler is given its own copy of the name, so each chip opens the profile of the
-            // player it shows.
-            var captured = name;
             border.MouseLeftButtonUp += (_, _) =>
             {
                 // Each click opens a separate non-modal window owned by the host window, so
                 // repeated clicks open repeated windows.
-                var win = new ModUpdater2.Views.PlayerInfoWindow(captured)
+                var win = new ModUpdater2.Views.PlayerInfoWindow(name)
                 {
                     Owner = Window.GetWindow(this)
                 };

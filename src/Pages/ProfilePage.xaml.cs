@@ -293,9 +293,6 @@ public partial class ProfilePage : UserControl
                         {
                             Content = "解绑", FontSize = 11, Padding = new Thickness(8, 1, 8, 1)
                         };
-                        // The id is copied per iteration so each unbind button posts its own row's
-                        // id.
-                        var captured = id;
                         delBtn.Click += async (_, _) =>
                         {
                             // The button is disabled during the request to stop duplicate deletes,
@@ -305,7 +302,7 @@ public partial class ProfilePage : UserControl
                             try
                             {
                                 await _api.SendForDataAsync(HttpMethod.Post, "/user/game-bindings/delete",
-                                    new { id = captured });
+                                    new { id });
                                 await Reload();
                             }
                             catch (Exception ex)

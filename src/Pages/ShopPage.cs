@@ -1171,8 +1171,7 @@ public class ShopPage : UserControl
         foreach (var (label, url) in links)
         {
             var b = new System.Windows.Controls.Button { Content = label, Style = (Style)Application.Current.TryFindResource("PrimaryButton"), Margin = new Thickness(0, 0, 10, 0) };
-            var captured = url;
-            b.Click += (_, _) => BrowserService.OpenUrl(captured);
+            b.Click += (_, _) => BrowserService.OpenUrl(url);
             linkRow.Children.Add(b);
         }
 
@@ -1588,8 +1587,7 @@ public class ShopPage : UserControl
             g.Children.Add(chgPanel);
 
             row.Child = g;
-            var captured = m;
-            row.MouseLeftButtonUp += (_, _) => ShowMarketChart(captured);
+            row.MouseLeftButtonUp += (_, _) => ShowMarketChart(m);
             _marketList.Children.Add(row);
         }
     }
