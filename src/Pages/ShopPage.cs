@@ -696,8 +696,7 @@ public class ShopPage : UserControl
         if (json.ValueKind != JsonValueKind.Object) throw new InvalidOperationException("服务器返回了无法解析的数据");
         // A success response without "data" returns a default JsonElement of kind Undefined.
         // Callers check ValueKind before reading it.
-        var data = json.TryGetProperty("data", out var d) ? d : default;
-        return data;
+        return json.TryGetProperty("data", out var d) ? d : default;
     }
 
     /// <summary>
@@ -1404,7 +1403,7 @@ public class ShopPage : UserControl
     /// </summary>
     private static string NumberToText(JsonElement v)
     {
-        try { var l = v.GetInt64(); return l.ToString(); }
+        try { return v.GetInt64().ToString(); }
         catch { return v.GetRawText(); }
     }
 

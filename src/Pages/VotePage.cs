@@ -299,7 +299,7 @@ public class VotePage : UserControl
         var fill = new Border { Background = grad, CornerRadius = new CornerRadius(4) };
         Grid.SetColumn(fill, 0);
         bar.Children.Add(fill);
-        var track = new Border
+        return new Border
         {
             Height = 8,
             Margin = new Thickness(0, 4, 0, 0),
@@ -307,7 +307,6 @@ public class VotePage : UserControl
             Background = (Brush)Application.Current.TryFindResource("BorderBrush"),
             Child = bar,
         };
-        return track;
     }
 
     private static Border MakeStatusBadge(bool ended)

@@ -55,8 +55,7 @@ public class GuideWindow : Window
         skip.Click += (_, _) => { MarkSeen(); Close(); };
         panel.Children.Add(skip);
 
-        var scroller = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = panel };
-        return scroller;
+        return new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = panel };
     }
 
     private Border GuideCard(string icon, string title, string desc, string pageKey)

@@ -63,8 +63,7 @@ public partial class LoginWindow : Window
         try
         {
             // 先用一个空的会话容器（未登录）去调 LoginAsync
-            var anonSession = new SessionStore.SessionData("", "", "");
-            var api = new ApiClientService(anonSession);
+            var api = new ApiClientService(new SessionStore.SessionData("", "", ""));
             var result = await api.LoginAsync(account, password);
             CompleteLogin(api, result.Username);
         }
@@ -199,8 +198,7 @@ public partial class LoginWindow : Window
             if (!string.IsNullOrEmpty(access))
             {
                 ShowStatus(RegStatus, "✅ 注册成功，正在自动登录...");
-                var bootSession = new SessionStore.SessionData(access!, refresh ?? "", info_username ?? username);
-                var api = new ApiClientService(bootSession);
+                var api = new ApiClientService(new SessionStore.SessionData(access!, refresh ?? "", info_username ?? username));
                 CompleteLogin(api, info_username ?? username);
             }
             else
@@ -473,9 +471,7 @@ public partial class LoginWindow : Window
                     // 服务端 302:未绑定(必须优先判断 302)
                     if (resp.StatusCode == HttpStatusCode.Found)
                     {
-                        var (tt, nn) = ParseTempToken(body);
-                        TempToken = tt;
-                        QqNickname = nn;
+                        (TempToken, QqNickname) = ParseTempToken(body);
                         if (string.IsNullOrEmpty(TempToken))
                         {
                             Finish(QqPollOutcome.Error, "该 QQ 未绑定账号，但未取到绑定凭证，请重试");
@@ -488,8 +484,7 @@ public partial class LoginWindow : Window
                     // 200:已绑定,直接发 token
                     if (body.Contains("\"code\":200"))
                     {
-                        var (acc, rfr, un) = ParseTokens(body);
-                        Access = acc; Refresh = rfr; QqUsername = un;
+                        (Access, Refresh, QqUsername) = ParseTokens(body);
                         if (string.IsNullOrEmpty(Access))
                         {
                             Finish(QqPollOutcome.Error, "QQ 已确认，但会话缺少 token，请改用账号密码登录");
