@@ -97,8 +97,7 @@ public class ApiSectionsPage : UserControl
     {
         var (_, endpoint, requiresAuth) = _sections[index];
         var fields = _fieldSpecs[index].Fields;
-        // Item2 is MaxRows.
-        var maxRows = _fieldSpecs[index].Item2;
+        var maxRows = _fieldSpecs[index].MaxRows;
 
         try
         {

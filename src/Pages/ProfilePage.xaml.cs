@@ -160,11 +160,10 @@ public partial class ProfilePage : UserControl
             ? $"🏅 称号：{McText.Strip(title)}（经验 {p.Exp}/{needed}）"
             : $"Lv.{p.Level} · {levelTitle}（经验 {p.Exp}/{needed}）";
 
-        var mut = muted;
         void Row(string label, string value)
         {
             var tb = new TextBlock { Margin = new Thickness(0, 3, 0, 3) };
-            tb.Inlines.Add(new System.Windows.Documents.Run(label) { Foreground = mut });
+            tb.Inlines.Add(new System.Windows.Documents.Run(label) { Foreground = muted });
             tb.Inlines.Add(new System.Windows.Documents.Run(" " + value) { FontWeight = FontWeights.Bold });
             ProfileInfoPanel.Children.Add(tb);
         }
@@ -179,7 +178,7 @@ public partial class ProfilePage : UserControl
         // value later. Each render replaces the field, so the async loader writes into the newest
         // row.
         _gameBindRow = new TextBlock { Margin = new Thickness(0, 3, 0, 3), Cursor = Cursors.Hand };
-        _gameBindRow.Inlines.Add(new System.Windows.Documents.Run("游戏ID绑定：") { Foreground = mut });
+        _gameBindRow.Inlines.Add(new System.Windows.Documents.Run("游戏ID绑定：") { Foreground = muted });
         _gameBindRow.MouseLeftButtonUp += (_, _) => ShowGameBindingDialog();
         ProfileInfoPanel.Children.Add(_gameBindRow);
         // Fire-and-forget; failures are swallowed inside the loader and leave the row with its
@@ -282,12 +281,12 @@ public partial class ProfilePage : UserControl
                         // An id missing or not an Int32 becomes 0, and that 0 is what the unbind
                         // button posts.
                         var id = it.TryGetProperty("id", out var vid) && vid.TryGetInt32(out var i) ? i : 0;
-                        var gn = it.TryGetProperty("game_name", out var vg) ? vg.GetString() ?? "" : "";
-                        var hasUuid = it.TryGetProperty("uuid", out var vu) ? vu.GetString() ?? "" : "";
+                        var gameName = it.TryGetProperty("game_name", out var vg) ? vg.GetString() ?? "" : "";
+                        var uuid = it.TryGetProperty("uuid", out var vu) ? vu.GetString() ?? "" : "";
                         var row = new Grid { Margin = new Thickness(0, 3, 0, 3) };
                         row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                         row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-                        var tb = new TextBlock { Text = gn + (hasUuid.Length > 0 ? "（有UUID）" : ""), VerticalAlignment = VerticalAlignment.Center };
+                        var tb = new TextBlock { Text = gameName + (uuid.Length > 0 ? "（有UUID）" : ""), VerticalAlignment = VerticalAlignment.Center };
                         Grid.SetColumn(tb, 0); row.Children.Add(tb);
                         var delBtn = new Button
                         {

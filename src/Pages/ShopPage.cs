@@ -1639,22 +1639,22 @@ public class ShopPage : UserControl
 
         var chartColors = new[]
         {
-            ("line", (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#4a8af0")),
-            ("text", (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#9db0d4"))
+            (Name: "line", Color: (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#4a8af0")),
+            (Name: "text", Color: (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#9db0d4"))
         };
 
         // Loading starts on Loaded, so the canvas is part of the shown window before drawing
         // begins.
         async void OnLoaded(object? a, RoutedEventArgs b) => await LoadHistoryAsync();
 
-        void DrawYLabel(double val, double yPos, string label, ref double h)
+        void DrawYLabel(double val, double yPos, string label, double h)
         {
-            canvas.Children.Add(new System.Windows.Controls.TextBlock { Text = $"{label} {val:F3}", FontSize = 10, Foreground = new System.Windows.Media.SolidColorBrush(chartColors[1].Item2) });
-            var last1 = canvas.Children[^1];
+            canvas.Children.Add(new System.Windows.Controls.TextBlock { Text = $"{label} {val:F3}", FontSize = 10, Foreground = new System.Windows.Media.SolidColorBrush(chartColors[1].Color) });
+            var labelBlock = canvas.Children[^1];
             // The label is clamped to stay inside the canvas, from 0 to 16 pixels short of the
             // bottom edge.
-            System.Windows.Controls.Canvas.SetTop(last1, Math.Clamp(yPos - 8, 0, h - 16));
-            System.Windows.Controls.Canvas.SetLeft(last1, 6);
+            System.Windows.Controls.Canvas.SetTop(labelBlock, Math.Clamp(yPos - 8, 0, h - 16));
+            System.Windows.Controls.Canvas.SetLeft(labelBlock, 6);
         }
 
         void DrawChart(List<double> values)
@@ -1669,7 +1669,7 @@ public class ShopPage : UserControl
             var w = canvas.Width;
             var h = canvas.Height;
 
-            var line = new System.Windows.Shapes.Polyline { Stroke = new System.Windows.Media.SolidColorBrush(chartColors[0].Item2), StrokeThickness = 2, StrokeLineJoin = System.Windows.Media.PenLineJoin.Round };
+            var line = new System.Windows.Shapes.Polyline { Stroke = new System.Windows.Media.SolidColorBrush(chartColors[0].Color), StrokeThickness = 2, StrokeLineJoin = System.Windows.Media.PenLineJoin.Round };
             for (int i = 0; i < values.Count; i++)
             {
                 // The line is drawn with a 10-pixel left and right margin and a 12-pixel top and
@@ -1680,8 +1680,8 @@ public class ShopPage : UserControl
                 line.Points.Add(new System.Windows.Point(x, y));
             }
             canvas.Children.Add(line);
-            DrawYLabel(values.Max(), 12, "最高", ref h);
-            DrawYLabel(values.Min(), h - 20, "最低", ref h);
+            DrawYLabel(values.Max(), 12, "最高", h);
+            DrawYLabel(values.Min(), h - 20, "最低", h);
             summary.Text = $"样本 {values.Count} 点 · 最新 {values[^1]:F3} · 区间 {min:F3} ~ {max:F3}（价格单位：喵喵币）";
         }
 

@@ -22,7 +22,7 @@ public partial class LoginWindow : Window
         Timeout = TimeSpan.FromSeconds(20),
     };
 
-    /// <summary>登录成功后返回的会话（AccessToken/RefreshToken/UserId/Username）。</summary>
+    /// <summary>登录成功后的 API 客户端（已带本次会话的 AccessToken/RefreshToken）。</summary>
     public ApiClientService? ApiResult { get; private set; }
 
     /// <summary>登录成功后的用户名（即会话 Username；启动页/主窗口用它打招呼）。</summary>
@@ -183,7 +183,7 @@ public partial class LoginWindow : Window
             }
 
             // 服务端可能一次性返回 token + refresh_token(= 注册即登录)
-            string? access = null, refresh = null, info_username = null;
+            string? access = null, refresh = null, serverUsername = null;
             try
             {
                 using var doc = JsonDocument.Parse(body);
@@ -191,15 +191,15 @@ public partial class LoginWindow : Window
                 var dataEl = root.TryGetProperty("data", out var dEl) && dEl.ValueKind == JsonValueKind.Object ? dEl : root;
                 if (dataEl.TryGetProperty("access_token", out var a)) access = a.GetString();
                 if (dataEl.TryGetProperty("refresh_token", out var r)) refresh = r.GetString();
-                if (dataEl.TryGetProperty("username", out var u)) info_username = u.GetString();
+                if (dataEl.TryGetProperty("username", out var u)) serverUsername = u.GetString();
             }
             catch (JsonException) { }
 
             if (!string.IsNullOrEmpty(access))
             {
                 ShowStatus(RegStatus, "✅ 注册成功，正在自动登录...");
-                var api = new ApiClientService(new SessionStore.SessionData(access!, refresh ?? "", info_username ?? username));
-                CompleteLogin(api, info_username ?? username);
+                var api = new ApiClientService(new SessionStore.SessionData(access!, refresh ?? "", serverUsername ?? username));
+                CompleteLogin(api, serverUsername ?? username);
             }
             else
             {
