@@ -155,23 +155,21 @@ public class VotePage : UserControl
                     HorizontalAlignment = HorizontalAlignment.Stretch,
                     HorizontalContentAlignment = HorizontalAlignment.Left,
                 };
+                // Attached for every option so a voted poll can be changed. The handler is
+                // attached after IsChecked is set in the initializer, so pre-checking the
+                // player's pick never sends a vote. Only a later user selection fires it.
+                rb.Checked += async (_, _) =>
                 {
-                    // Attached for every option so a voted poll can be changed. The handler is
-                    // attached after IsChecked is set in the initializer, so pre-checking the
-                    // player's pick never sends a vote. Only a later user selection fires it.
-                    rb.Checked += async (_, _) =>
+                    try
                     {
-                        try
-                        {
-                            await _api.VotePollAsync(id, oid);
-                            MessageBox.Show("投票成功！");
-                            // The reload is not awaited. LoadAsync catches its own exceptions and
-                            // reports them in the status line.
-                            _ = LoadAsync();
-                        }
-                        catch (Exception ex) { MessageBox.Show("投票失败：" + ex.Message); _ = LoadAsync(); }
-                    };
-                }
+                        await _api.VotePollAsync(id, oid);
+                        MessageBox.Show("投票成功！");
+                        // The reload is not awaited. LoadAsync catches its own exceptions and
+                        // reports them in the status line.
+                        _ = LoadAsync();
+                    }
+                    catch (Exception ex) { MessageBox.Show("投票失败：" + ex.Message); _ = LoadAsync(); }
+                };
                 Grid.SetColumn(rb, 0); optLine.Children.Add(rb);
                 var pctText = new TextBlock { Text = $"{vote} 票（{pct:F1}%）", Foreground = muted, FontSize = 11, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 0, 0) };
                 Grid.SetColumn(pctText, 1); optLine.Children.Add(pctText);
