@@ -37,31 +37,9 @@ namespace ModUpdater2.Pages
             YsmAddrText.Text = "YSM 服务地址：" + YsmBase + "（可在设置文件 settings.json 中配置 ysm_api_base 修改）";
         }
 
-        private static string LoadYsmBase()
-        {
-            // Any failure while reading settings is swallowed, so a missing or malformed settings
-            // file falls back to DefaultYsmBase instead of failing the static initializer, which
-            // would make the page type unusable.
-            try
-            {
-                if (SessionStore.LoadSettings().TryGetValue("ysm_api_base", out var v))
-                {
-                    // The setting may arrive as a plain string or as a JsonElement; a non-string
-                    // element such as a number is used as its raw JSON text rather than being
-                    // rejected.
-                    var s = v switch
-                    {
-                        string str => str,
-                        JsonElement el when el.ValueKind == JsonValueKind.String => el.GetString(),
-                        JsonElement el2 => el2.GetRawText(),
-                        _ => null,
-                    };
-                    if (!string.IsNullOrWhiteSpace(s)) return s.Trim().TrimEnd('/');
-                }
-            }
-            catch { }
-            return DefaultYsmBase;
-        }
+        // Any failure while reading settings falls back to DefaultYsmBase instead of failing the
+        // static initializer, which would make the page type unusable.
+        private static string LoadYsmBase() => ApiClientService.BaseUrlSetting("ysm_api_base", DefaultYsmBase);
 
         private void PickFile(object sender, RoutedEventArgs e)
         {

@@ -45,27 +45,31 @@ public class ApiClientService
     /// <summary>
     /// API 地址可在设置文件中配置：settings.json 里 "api_base": "http://host:port"；未配置时用登录服务地址。
     /// </summary>
-    public static string ApiBase
+    public static string ApiBase => BaseUrlSetting("api_base", DefaultApiBase);
+
+    /// <summary>
+    /// A base URL from settings.json, trimmed and without a trailing slash. The setting may arrive
+    /// as a plain string or as a JsonElement; a non-string element such as a number is used as its
+    /// raw JSON text. A missing or blank value, or any failure reading settings, gives the fallback.
+    /// </summary>
+    public static string BaseUrlSetting(string key, string fallback)
     {
-        get
+        try
         {
-            try
+            if (SessionStore.LoadSettings().TryGetValue(key, out var v))
             {
-                if (SessionStore.LoadSettings().TryGetValue("api_base", out var v))
+                var s = v switch
                 {
-                    var s = v switch
-                    {
-                        string str => str,
-                        JsonElement el when el.ValueKind == JsonValueKind.String => el.GetString(),
-                        JsonElement el2 => el2.GetRawText(),
-                        _ => null,
-                    };
-                    if (!string.IsNullOrWhiteSpace(s)) return s.Trim().TrimEnd('/');
-                }
+                    string str => str,
+                    JsonElement el when el.ValueKind == JsonValueKind.String => el.GetString(),
+                    JsonElement el2 => el2.GetRawText(),
+                    _ => null,
+                };
+                if (!string.IsNullOrWhiteSpace(s)) return s.Trim().TrimEnd('/');
             }
-            catch { }
-            return DefaultApiBase;
         }
+        catch { }
+        return fallback;
     }
 
     /// <summary>An http(s) URL is used as is; anything else is a path on the API base.</summary>
